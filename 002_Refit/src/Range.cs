@@ -13,27 +13,3 @@ public class SnakeCaseUrlParameterKeyFormatter : IUrlParameterKeyFormatter
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public string Format(string key) => SeparatedCaseFormatter.Format(key, '_');
 }
-
-/// <summary>
-/// A stream part for <see cref="MultipartFormDataContent"/>.
-/// </summary>
-/// <param name="value">The stream value of the part.</param>
-/// <param name="fileName">The file name of the part.</param>
-/// <param name="contentType">The content type of the part.</param>
-/// <param name="name">The name of the part.</param>
-[DebuggerDisplay("{Value}")]
-public class StreamPart(
-    Stream value,
-    string? fileName,
-    string? contentType = null,
-    string? name = null
-) : MultipartItem(fileName, contentType, name)
-{
-    protected override HttpContent CreateContent() =>
-        GeneratedRequestRunner.CreateStreamContent(Value);
-
-    /// <summary>
-    /// The stream value of the part.
-    /// </summary>
-    public Stream Value { get; } = value ?? throw new ArgumentNullException(nameof(value));
-}
