@@ -113,8 +113,7 @@ public sealed class HttpRetryHandler : DelegatingHandler
 
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(options.MaxRequestContentBufferSize);
         ArgumentNullException.ThrowIfNull(options.TimeProvider);
-        var jitterMode = options.JitterMode;
-        if (!Enum.IsDefined(jitterMode))
+        if (!Enum.IsDefined(options.JitterMode))
         {
             throw new ArgumentOutOfRangeException(nameof(options.JitterMode));
         }
